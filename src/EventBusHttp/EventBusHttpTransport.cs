@@ -170,10 +170,10 @@ public class EventBusHttpTransport : IEventBusTransport
 
         // The "*" entry is the catch-all used only when the topic has no usable endpoints of its
         // own.
-        if (_setting.Subscribers.TryGetValue("*", out var autoEndpoints) && autoEndpoints != null && autoEndpoints.Count > 0)
+        if (_setting.Subscribers.TryGetValue("*", out var wildcardEndpoints) && wildcardEndpoints != null && wildcardEndpoints.Count > 0)
         {
             _logger.LogDebug("EventBusHttpTransport: Topic '{TopicName}' using wildcard '*' subscriber endpoints", topicName);
-            return autoEndpoints;
+            return wildcardEndpoints;
         }
 
         return null;
